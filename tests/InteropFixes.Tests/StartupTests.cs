@@ -28,7 +28,7 @@ public sealed class StartupTests : PluginTest
 public sealed class ModuleIsolationTests : PluginTest
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void Target() { }
+    internal static void Target() { }
 
     private static void Hook() { }
 
