@@ -502,11 +502,11 @@ namespace InteropFixes
                     // The first test is a plain reference check and the second is Unity's
                     // destroyed-object check. Null entries and destroyed objects are removed
                     // alike.
-                    if (character != null && character) { continue; }
+                    if (character is not null && character) { continue; }
 
                     characters.RemoveAt(i);
                     // Only a destroyed object still referenced has a HUD entry worth removing.
-                    if (character != null) { TryRemoveCharacterHud(character); }
+                    if (character is not null) { TryRemoveCharacterHud(character); }
                 }
             }
             catch (Exception ex)
