@@ -502,7 +502,7 @@ namespace InteropFixes
                     // The first test is a plain reference check and the second is Unity's
                     // destroyed-object check. Null entries and destroyed objects are removed
                     // alike.
-                    if (character is not null && character) { continue; }
+                    if (character != null && character) { continue; }
 
                     characters.RemoveAt(i);
                     // Only a destroyed object still referenced has a HUD entry worth removing.

@@ -76,7 +76,7 @@ public class Player : Humanoid
 
     public float GetSkillFactor(Skills.SkillType skill) => m_skillFactors.TryGetValue(skill, out float factor) ? factor : 0f;
 
-    /// <summary>Moves the player; a distant teleport is refused while another is in progress.</summary>
+    /// <summary>Moves the player and reports that it teleported.</summary>
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         transform.position = pos;
