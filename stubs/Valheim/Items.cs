@@ -97,6 +97,7 @@ public class Recipe : MonoBehaviour
 
 public class InventoryGui : MonoBehaviour
 {
+    public List<KeyValuePair<Recipe, ItemDrop.ItemData>> m_availableRecipes = new List<KeyValuePair<Recipe, ItemDrop.ItemData>>();
 }
 
 public static class ZInput
