@@ -86,6 +86,10 @@ public class Player : Humanoid
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, object icon = null)
         => m_messages.Add((type, msg));
+
+    public long m_playerID;
+
+    public long GetPlayerID() => m_playerID;
 }
 
 public class MonsterAI : MonoBehaviour

@@ -17,6 +17,7 @@ public class Container : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_width, m_height);
+        m_inventory.m_onChanged = OnContainerChanged;
     }
 
     private void Update() => Load();
@@ -28,14 +29,7 @@ public class Container : MonoBehaviour
     private void Save()
     {
         var pkg = new ZPackage();
-        pkg.Write(m_inventory.GetAllItems().Count);
-        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
-        {
-            pkg.Write(item.m_shared.m_name);
-            pkg.Write(item.m_stack);
-            pkg.Write(item.m_gridPos.x);
-            pkg.Write(item.m_gridPos.y);
-        }
+        m_inventory.Save(pkg);
         m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
         m_lastRevision = m_nview.GetZDO().DataRevision;
     }
@@ -49,19 +43,24 @@ public class Container : MonoBehaviour
         m_loading = true;
         try
         {
-            m_inventory.GetAllItems().Clear();
-            var pkg = new ZPackage(bytes);
-            for (int count = pkg.ReadInt(); count > 0; count--)
-            {
-                var item = new ItemDrop.ItemData();
-                item.m_shared.m_name = pkg.ReadString();
-                item.m_stack = pkg.ReadInt();
-                m_inventory.AddItem(item, pkg.ReadInt(), pkg.ReadInt());
-            }
+            m_inventory.Load(new ZPackage(bytes));
         }
         finally
         {
             m_loading = false;
         }
+    }
+
+    public enum PrivacySetting { Private, Public }
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    /// <summary>The player who built the chest; only they may open it while it is private.</summary>
+    public long m_creator;
+
+    public bool CheckAccess(long playerID) => m_privacy != PrivacySetting.Private || m_creator == playerID;
+
+    /// <summary>A changed inventory is saved while this peer owns the chest, unless it is loading.</summary>
+    private void OnContainerChanged()
+    {
+        if (!m_loading && m_nview.IsOwner()) Save();
     }
 }

@@ -71,10 +71,60 @@ public class Inventory
         }
         item.m_gridPos = new Vector2i(x, y);
         m_inventory.Add(item);
+        Changed();
         return true;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+
+    /// <summary>Called after every change (the owning chest saves itself).</summary>
+    public System.Action m_onChanged;
+
+    private void Changed() => m_onChanged?.Invoke();
+
+    /// <summary>Takes amount from the item's stack, and the item itself once its stack is used up.</summary>
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        item.m_stack -= amount;
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_shared.m_name);
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_customData.Count);
+            foreach (var pair in item.m_customData)
+            {
+                pkg.Write(pair.Key);
+                pkg.Write(pair.Value);
+            }
+        }
+    }
+
+    /// <summary>Replaces the items with those saved in pkg.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = pkg.ReadString();
+            item.m_stack = pkg.ReadInt();
+            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            for (int data = pkg.ReadInt(); data > 0; data--) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            m_inventory.Add(item);
+        }
+        Changed();
+    }
 }
 
 public class ObjectDB : MonoBehaviour
