@@ -85,6 +85,9 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object
             => EngineLoop.Objects.SelectMany(o => o.GetComponents<Component>()).OfType<T>().FirstOrDefault(o => o);
+
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => EngineLoop.Objects.SelectMany(o => o.GetComponents<Component>()).OfType<T>().Where(o => o).ToArray();
     }
 
     public sealed class GameObject : Object
