@@ -34,13 +34,6 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Vulkan;
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine(message);
-        public static void LogError(object message) => System.Console.WriteLine(message);
-    }
-
     public class Collider : Component { }
     public class Renderer : Component { }
     public sealed class ParticleSystem : Component { }

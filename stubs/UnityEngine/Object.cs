@@ -49,8 +49,6 @@ namespace UnityEngine
             else obj.m_destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, null, null, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -82,9 +80,6 @@ namespace UnityEngine
                     if (field.GetValue(component) is Object value && map.TryGetValue(value, out var mapped))
                         field.SetValue(component, mapped);
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-            => EngineLoop.Objects.SelectMany(o => o.GetComponents<Component>()).OfType<T>().FirstOrDefault(o => o);
 
         public static T[] FindObjectsOfType<T>() where T : Object
             => EngineLoop.Objects.SelectMany(o => o.GetComponents<Component>()).OfType<T>().Where(o => o).ToArray();
@@ -267,8 +262,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => m_parent; set => SetParent(value); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         public Vector3 position
@@ -284,8 +277,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         /// <summary>The world position and rotation are kept, as SetParent does by default.</summary>
         public void SetParent(Transform value)
@@ -342,11 +333,6 @@ namespace UnityEngine
             EngineLoop.Advance(coroutine);
             if (!coroutine.Done) EngineLoop.Coroutines.Add(coroutine);
             return coroutine;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine coroutine in EngineLoop.Coroutines.Where(c => c.Owner == (object)this)) coroutine.Done = true;
         }
     }
 

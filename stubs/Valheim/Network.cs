@@ -45,7 +45,6 @@ public class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data);
@@ -58,7 +57,6 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public bool ReadBool() => m_reader.ReadBoolean();
     public float ReadSingle() => m_reader.ReadSingle();
     public string ReadString() => m_reader.ReadString();
@@ -127,7 +125,6 @@ public class ZRpc : IDisposable
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket.IsConnected();
 
     public void Register<T>(string name, Action<ZRpc, T> f)

@@ -13,7 +13,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public bool Equals(ZDOID other) => this == other;
