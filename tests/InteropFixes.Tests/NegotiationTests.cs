@@ -219,6 +219,6 @@ public sealed class NegotiationTests(ITestOutputHelper output) : PluginTest
         Assert.Equal(revision + 1, a.Revision);
         Assert.Equal(0, a.Mask);
         a.Reset(4);
-        Assert.Equal(1, a.Revision);
+        Assert.Equal(revision + 2, a.Revision);
     }
 }
