@@ -40,7 +40,6 @@ internal sealed class CosmeticAgreement
         // A subsequent session may see the same nonzero revision again. Keep revision
         // freshness continuous so an already-observed report cannot masquerade as new.
         long nextRevision = checked(Revision + 1L);
-        // A new session and the same session alike continue from the old Revision plus one.
         Session = session;
         Revision = nextRevision;
         _peers.Clear();
