@@ -75,7 +75,7 @@ internal static class RecipeLookupPatch
         var hotkey = code.FindIndex(i => i.opcode == OpCodes.Ldsfld && i.operand is FieldInfo { DeclaringType: var type, Name: var name } && type == plugin && name == "viewRecipeHotkey");
         // The hotkey field must be read before the first lookup.
         if (hotkey < 0 || hotkey >= tooltipOpens[0]) return false;
-        var text2 = false;
+        var recipeCleaned = false;
         // Between the second and third lookups, recipe must be set to RichTagRegex.Replace(topic,
         // string.Empty).Trim(). The bound keeps code[i + 5] before the third call.
         for (var i = tooltipOpens[1] + 1; i + 5 < tooltipOpens[2]; i++)
@@ -84,8 +84,8 @@ internal static class RecipeLookupPatch
                 && code[i + 2].opcode == OpCodes.Ldsfld && code[i + 2].operand is FieldInfo { DeclaringType: var emptyType, Name: var emptyName }
                 && emptyType == typeof(string) && emptyName == nameof(string.Empty) && Calls(code[i + 3], typeof(Regex), nameof(Regex.Replace), typeof(string), typeof(string))
                 && Calls(code[i + 4], typeof(string), nameof(string.Trim)) && LocalIndex(code[i + 5], false) == recipe)
-                text2 = true;
-        if (!text2) return false;
+                recipeCleaned = true;
+        if (!recipeCleaned) return false;
         // After the third lookup, the stored item must be passed to an instance
         // BaseUI.ShowRecipe(item, true).
         for (var i = tooltipOpens[2] + 1; i + 2 < code.Count; i++)
@@ -111,8 +111,8 @@ internal static class RecipeLookupPatch
                 || code[i].operand is not FieldInfo { DeclaringType: var current, Name: var name, FieldType: var currentType }
                 || current != typeof(UITooltip) || name != nameof(UITooltip.m_current) || currentType != typeof(UITooltip)
                 || code[i + 1].opcode != OpCodes.Ldfld
-                || code[i + 1].operand is not FieldInfo { DeclaringType: var valueType, Name: var valueName, FieldType: var valueValue } value
-                || valueType != typeof(UITooltip) || valueName != field || valueValue != typeof(string)
+                || code[i + 1].operand is not FieldInfo { DeclaringType: var valueType, Name: var valueName, FieldType: var valueFieldType }
+                || valueType != typeof(UITooltip) || valueName != field || valueFieldType != typeof(string)
                 || !Calls(code[i + 2], typeof(string), nameof(string.Trim))) continue;
             var index = LocalIndex(code[i + 3], false);
             if (index < 0 || local >= 0) return -1;
@@ -127,9 +127,9 @@ internal static class RecipeLookupPatch
     /// </summary>
     private static bool Calls(CodeInstruction instruction, Type? declaring, string name, params Type[] parameters)
         => (instruction.opcode == OpCodes.Call || instruction.opcode == OpCodes.Callvirt)
-            && instruction.operand is MethodInfo { DeclaringType: var type, Name: var method, ReturnType: var returned } method2
+            && instruction.operand is MethodInfo { DeclaringType: var type, Name: var method, ReturnType: var returned } called
             && type == declaring && method == name && returned == typeof(string)
-            && method2.GetParameters().Select(p => p.ParameterType).SequenceEqual((IEnumerable<Type>)parameters);
+            && called.GetParameters().Select(p => p.ParameterType).SequenceEqual(parameters);
 
     /// <summary>
     /// Returns the local index used by an ldloc (load true) or stloc (load false) in short, _S or
@@ -145,7 +145,7 @@ internal static class RecipeLookupPatch
         if (opcode != (load ? OpCodes.Ldloc : OpCodes.Stloc)
             && opcode != (load ? OpCodes.Ldloc_S : OpCodes.Stloc_S)) return -1;
         if (instruction.operand is LocalBuilder local) return local.LocalIndex;
-        if (instruction.operand is System.Reflection.LocalVariableInfo info) return info.LocalIndex;
+        if (instruction.operand is LocalVariableInfo info) return info.LocalIndex;
         // The operand may be a plain integer rather than a local descriptor.
         return instruction.operand is IConvertible value ? value.ToInt32(null) : -1;
     }
