@@ -104,25 +104,25 @@ internal static class OptionalLookupPatch
         bool trade = ownerName == Trade && method.Name == "get_ExtraSlots";
         bool recipes = ownerName == Recipes && method.Name == "Postfix";
         // Only get_ExtraSlots returns bool, and only Postfix takes an InventoryGui.
-        bool parameters = method.ReturnType == (trade ? typeof(bool) : typeof(void)) &&
+        bool signature = method.ReturnType == (trade ? typeof(bool) : typeof(void)) &&
             method.GetParameters().Select(parameter => parameter.ParameterType)
                 .SequenceEqual(recipes ? new[] { typeof(InventoryGui) } : Type.EmptyTypes);
-        if (!(quiver || trade || recipes) || !parameters)
+        if (!(quiver || trade || recipes) || !signature)
         {
             return false;
         }
 
-        // Matching runs on a Nop-free copy so padding cannot shift the fixed offsets. calls maps
-        // compacted indices back to source indices, e.g. [nop, ldsfld, nop, ret] gives [1, 3].
-        int[] calls = Enumerable.Range(0, source.Count).Where(i => source[i].opcode != OpCodes.Nop).ToArray();
-        var code = calls.Select(i => new CodeInstruction(source[i])).ToList();
-        for (int i = 0; i < calls.Length; i++)
+        // Matching runs on a Nop-free copy so padding cannot shift the fixed offsets. sourceIndices
+        // maps compacted indices back to source indices, e.g. [nop, ldsfld, nop, ret] gives [1, 3].
+        int[] sourceIndices = Enumerable.Range(0, source.Count).Where(i => source[i].opcode != OpCodes.Nop).ToArray();
+        var code = sourceIndices.Select(i => new CodeInstruction(source[i])).ToList();
+        for (int i = 0; i < sourceIndices.Length; i++)
         {
             // Labels on skipped Nops move to the next real instruction so branch targets still
             // match.
-            for (int label = calls[i] - 1; label >= 0 && source[label].opcode == OpCodes.Nop; label--)
+            for (int previous = sourceIndices[i] - 1; previous >= 0 && source[previous].opcode == OpCodes.Nop; previous--)
             {
-                code[i].labels.AddRange(source[label].labels);
+                code[i].labels.AddRange(source[previous].labels);
             }
         }
 
@@ -135,7 +135,7 @@ internal static class OptionalLookupPatch
         // The TypeByName calls must be exactly the expected ones, in order, each fed by an ldstr
         // of its name. The "< 1" test keeps index - 1 in range.
         if (lookups.Length != names.Length ||
-            lookups.Where((instruction, index) => instruction < 1 || !String(code[instruction - 1], names[index])).Any())
+            lookups.Where((lookup, index) => lookup < 1 || !String(code[lookup - 1], names[index])).Any())
         {
             return false;
         }
@@ -158,7 +158,7 @@ internal static class OptionalLookupPatch
         var replacements = new Dictionary<int, MethodInfo>();
         foreach (int index in lookups)
         {
-            replacements.Add(calls[index], Resolve);
+            replacements.Add(sourceIndices[index], Resolve);
         }
 
         if (quiver)
@@ -264,7 +264,7 @@ internal static class OptionalLookupPatch
 
             // Resolve may return null, so the Field call on its result becomes FieldIfPresent,
             // which returns null for a null type.
-            replacements.Add(calls[first + 2], FieldIfPresent);
+            replacements.Add(sourceIndices[first + 2], FieldIfPresent);
         }
 
         // Instructions are copied so the caller's list is not modified; only the recorded call

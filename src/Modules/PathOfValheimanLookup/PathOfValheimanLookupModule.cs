@@ -47,13 +47,13 @@ internal static class PathOfValheimanLookupModule
         _harmony = harmony;
         try
         {
-            var instance = info.Instance.GetType();
-            if (instance.FullName != "PassiveTree.Plugin")
+            var plugin = info.Instance.GetType();
+            if (plugin.FullName != "PassiveTree.Plugin")
             {
                 throw new NotSupportedException("Unexpected PoV entry type.");
             }
 
-            var targets = OptionalLookupPatch.GetTargets(instance.Assembly);
+            var targets = OptionalLookupPatch.GetTargets(plugin.Assembly);
             foreach (var method in targets)
             {
                 if (!OptionalLookupPatch.TryRewrite(
