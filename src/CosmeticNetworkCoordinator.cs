@@ -73,11 +73,11 @@ namespace InteropFixes
             // Hooks are written for instance methods with no return value; anything else is
             // refused before patching.
             if (method.IsStatic || method.ReturnType != typeof(void)) throw new NotSupportedException(method.ToString());
-            // Priority 800 runs the prefix before normal-priority patches; priority 0 runs the
-            // postfix after them.
+            // Priority.First runs the prefix before normal-priority patches; Priority.Last runs
+            // the postfix after them.
             _harmony.Patch(method,
-                prefix == null ? null : new HarmonyMethod(typeof(CosmeticNetworkCoordinator), prefix) { priority = 800 },
-                postfix == null ? null : new HarmonyMethod(typeof(CosmeticNetworkCoordinator), postfix) { priority = 0 });
+                prefix == null ? null : new HarmonyMethod(typeof(CosmeticNetworkCoordinator), prefix) { priority = Priority.First },
+                postfix == null ? null : new HarmonyMethod(typeof(CosmeticNetworkCoordinator), postfix) { priority = Priority.Last });
         }
 
         // False until an exact reciprocal exists.
