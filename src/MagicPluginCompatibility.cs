@@ -32,7 +32,7 @@ namespace InteropFixes
 
         internal static void TryInstall(Harmony harmony, bool enableNetworkCosmetics = false)
         {
-            if (!Chainloader.PluginInfos.TryGetValue("blacks7ar.MagicPlugin", out var magicInfo))
+            if (!Chainloader.PluginInfos.TryGetValue(InteropFixesPlugin.MagicPluginGuid, out var magicInfo))
             {
                 InteropFixesPlugin.ModLogger.LogDebug("MagicPlugin is not loaded; MagicPlugin-specific compatibility fixes are inactive.");
                 return;
@@ -118,7 +118,7 @@ namespace InteropFixes
             }
             // A failed contract check leaves MagicPlugin's own prefix in place and logs the
             // reason.
-            if (!MagicPatchContract.Matches(target, "17BAA2C31BB6E9DD4DA2F3B85E3726AAB53FD4AC8CD7D9F2835E4EBC91A97538", out var contractFailure))
+            if (!MagicPatchContract.Matches(target, MagicPatchContract.ProjectileContract, out var contractFailure))
             {
                 InteropFixesPlugin.ModLogger.LogWarning($"MagicPlugin projectile compatibility skipped: {contractFailure}");
                 return;
@@ -168,7 +168,7 @@ namespace InteropFixes
                 InteropFixesPlugin.ModLogger.LogWarning("MagicPlugin teleport compatibility skipped: the complete MagicPlugin TeleportTo patch set did not match.");
                 return;
             }
-            if (!MagicPatchContract.Matches(target, "21E126B35A09509ADAEE71DB5440E8B20306EEC82EAB236D25ED38564C200AAF", out var contractFailure))
+            if (!MagicPatchContract.Matches(target, MagicPatchContract.TeleportContract, out var contractFailure))
             {
                 InteropFixesPlugin.ModLogger.LogWarning($"MagicPlugin teleport compatibility skipped: {contractFailure}");
                 return;
@@ -561,7 +561,7 @@ namespace InteropFixes
             {
                 foreach (var patch in group.Item2)
                 {
-                    if (patch.owner != "blacks7ar.MagicPlugin") { continue; }
+                    if (patch.owner != InteropFixesPlugin.MagicPluginGuid) { continue; }
                     if (group.Item1 != expectedType || !IsSameMethod(patch.PatchMethod, expectedMethod))
                     {
                         return false;
@@ -585,7 +585,7 @@ namespace InteropFixes
             var patches = patchType == HarmonyPatchType.Prefix ? patchInfo.Prefixes : patchInfo.Postfixes;
             foreach (var patch in patches)
             {
-                if (patch.owner == "blacks7ar.MagicPlugin" && IsSameMethod(patch.PatchMethod, expectedMethod))
+                if (patch.owner == InteropFixesPlugin.MagicPluginGuid && IsSameMethod(patch.PatchMethod, expectedMethod))
                 {
                     return patch;
                 }

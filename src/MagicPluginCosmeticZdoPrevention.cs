@@ -45,11 +45,11 @@ namespace InteropFixes
         /// in total. A packet of any other size is rejected by the decoder.
         /// </summary>
         private const int CosmeticEventPacketSize = 52;
-        private static readonly int FlameProjectileHash = "bmp_flamewand_projectile".GetStableHashCode();
-        private static readonly int ThunderProjectileHash = "bmp_lightningwand_projectile".GetStableHashCode();
-        private static readonly int ArcticProjectileHash = "BMP_ArcticStaff_Ice_Projectile".GetStableHashCode();
-        private static readonly int ArcticIceblockerHash = "BMP_ArcticStaff_Iceblocker".GetStableHashCode();
-        private static readonly int IceScepterNovaAoeHash = "BMP_DvergerStaffNova_aoe".GetStableHashCode();
+        private static readonly int FlameProjectileHash = FlameProjectileName.GetStableHashCode();
+        private static readonly int ThunderProjectileHash = ThunderProjectileName.GetStableHashCode();
+        private static readonly int ArcticProjectileHash = ArcticProjectileName.GetStableHashCode();
+        private static readonly int ArcticIceblockerHash = ArcticIceblockerName.GetStableHashCode();
+        private static readonly int IceScepterNovaAoeHash = IceScepterNovaAoeName.GetStableHashCode();
         private static readonly int CosmeticCarrierMarkerHash =
             "BlastedSwimmingTarredBugFix_MagicCosmeticCarrier".GetStableHashCode();
         private static readonly Dictionary<Character, float> PendingNovaSuppressions =
@@ -257,7 +257,7 @@ namespace InteropFixes
                         nameof(CosmeticProbeZNetSceneAwakePostfix))
                     {
                         priority = Priority.Last,
-                        after = new[] { "org.bepinex.helpers.ItemManager", "com.jotunn.jotunn", "blacks7ar.MagicPlugin" }
+                        after = new[] { "org.bepinex.helpers.ItemManager", "com.jotunn.jotunn", InteropFixesPlugin.MagicPluginGuid }
                     });
                 // The prefix runs last so it decides right before the original. The postfix and
                 // finalizer run early so the init flag is cleared before other postfixes and
