@@ -660,7 +660,7 @@ namespace InteropFixes
             Exception patchFailure = null;
             try
             {
-                var replacementPatch = new HarmonyMethod(externalPatch.PatchMethod)
+                var restoredPatch = new HarmonyMethod(externalPatch.PatchMethod)
                 {
                     priority = externalPatch.priority,
                     before = externalPatch.before,
@@ -671,11 +671,11 @@ namespace InteropFixes
                 var owner = new Harmony(externalPatch.owner);
                 if (patchType == HarmonyPatchType.Prefix)
                 {
-                    owner.Patch(original, prefix: replacementPatch);
+                    owner.Patch(original, prefix: restoredPatch);
                 }
                 else
                 {
-                    owner.Patch(original, postfix: replacementPatch);
+                    owner.Patch(original, postfix: restoredPatch);
                 }
             }
             catch (Exception ex)
