@@ -93,7 +93,7 @@ public sealed class InteropFixesPlugin : BaseUnityPlugin
 
     private void Awake()
     {
-        ModLogger = base.Logger;
+        ModLogger = Logger;
         _instance = this;
         // Each integration runs inside its own TryInitialize. If one install throws, only that
         // integration is rolled back and the rest still install.
