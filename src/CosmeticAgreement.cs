@@ -39,9 +39,8 @@ internal sealed class CosmeticAgreement
         }
         // A subsequent session may see the same nonzero revision again. Keep revision
         // freshness continuous so an already-observed report cannot masquerade as new.
-        long nextRevision = checked(Revision + 1L);
         Session = session;
-        Revision = nextRevision;
+        Revision = checked(Revision + 1L);
         _peers.Clear();
         LocalMask = 0;
         LocalReady = false;
