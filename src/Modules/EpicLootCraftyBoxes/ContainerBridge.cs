@@ -58,7 +58,7 @@ internal static class BridgeContracts
             short value = bytes[offset++];
             // Two-byte opcodes start with 0xFE. Folding the second byte in gives the same short as
             // OpCode.Value, for example 0xFE followed by 0x01 becomes 0xFE01.
-            if (value == (short)0xFE) value = (short)(0xFE00 | bytes[offset++]);
+            if (value == 0xFE) value = (short)(0xFE00 | bytes[offset++]);
             if (!Codes.TryGetValue(value, out OpCode code)) throw new InvalidOperationException("Unknown IL opcode.");
             int size = code.OperandType switch
             {
