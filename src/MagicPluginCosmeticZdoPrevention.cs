@@ -82,7 +82,7 @@ namespace InteropFixes
         private static ZRoutedRpc _registeredRpc;
         private static object _registeredHandler;
         // Stores the ZRoutedRpc.m_functions field, used only to add/remove our own registration.
-        private static System.Reflection.FieldInfo _rpcFunctions;
+        private static FieldInfo _rpcFunctions;
 
         /// <summary>
         /// The result must equal the game's stable string hash, because it is compared with ZDO
