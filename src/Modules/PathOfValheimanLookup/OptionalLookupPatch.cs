@@ -175,20 +175,20 @@ internal static class OptionalLookupPatch
                 return false;
             }
 
-            int equality = first + 6;
+            int next = first + 6;
             if (method.Name == "Tick")
             {
-                if (equality + 2 >= code.Count ||
-                    code[equality].opcode != OpCodes.Ldc_I4_1 ||
-                    !Field(code[equality + 1], OpCodes.Stsfld, owner, "done", typeof(bool)))
+                if (next + 2 >= code.Count ||
+                    code[next].opcode != OpCodes.Ldc_I4_1 ||
+                    !Field(code[next + 1], OpCodes.Stsfld, owner, "done", typeof(bool)))
                 {
                     return false;
                 }
 
-                equality += 2;
+                next += 2;
             }
 
-            if (code[equality].opcode != OpCodes.Ret)
+            if (code[next].opcode != OpCodes.Ret)
             {
                 return false;
             }
